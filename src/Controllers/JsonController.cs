@@ -1,0 +1,469 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using MBFHI.Data.Interfaces;
+using MBFHI.Hubs;
+using MBFHI.Models;
+using MBFHI.Models.MobileModels;
+using MBFHI.Models.ViewModels;
+using MBFHI.Services;
+using MBFHI.Utils.Swagger;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json;
+
+namespace MBFHI.Controllers
+{
+    public class JsonController:Controller
+    {
+        private readonly IHubContext<ChatHub> _hub;
+        private readonly IUserService _userService;
+        private readonly IMBFHIRepository _MBFHIRepository;
+        private readonly ISummaryRepository _summaryRepository;
+        private readonly IAddressRepository _addressRepository;
+
+        private DateTime StartDate { get;  set; }
+        private DateTime EndDate { get; set; }
+
+        public JsonController(IUserService userService, IHubContext<ChatHub> hub,
+            IMBFHIRepository mBFHIRepository, ISummaryRepository summaryRepository, IAddressRepository addressRepository)
+        {
+            _userService = userService;
+            _hub = hub;
+            _MBFHIRepository = mBFHIRepository;
+            _summaryRepository = summaryRepository;
+            _addressRepository = addressRepository;
+        }
+
+        public async Task<ActionResult> SaveFormss()
+        {
+            var stream = Request.Body;
+            string notif = "New forms uploaded from Tab";
+            bool result = false;
+
+            using (StreamReader reader = new StreamReader(Request.Body, Encoding.UTF8))
+            {
+                string command = await reader.ReadToEndAsync();
+
+                var model = JsonConvert.DeserializeObject<List<GeneralForm>>(command);
+
+                var isAssessorExist = await _summaryRepository.CheckSession(model.First().SessionCode);
+
+                if (isAssessorExist)
+                {
+                    result = await _summaryRepository.SaveFormsAsync(model);
+
+                    notif = $"Session: {model.First().SessionCode}<br>Form: {model.First().FormId}<br>Uploaded Successfully!";
+                }
+                else
+                {
+                    result = false;
+                    notif = "No existing session found.";
+                }
+            }
+
+            if (result)
+            {
+                await _hub.Clients.All.SendAsync("notifMobile", notif);
+            }
+
+            return Json(result);
+        }
+        
+        public async Task<ActionResult> Something()
+        {
+            var s = await _MBFHIRepository.GetAssessmentByCode("069-202105-001");
+
+            return Json(s);
+        }
+
+        [HttpPost]
+        public async Task<bool> SaveSession(AssessmentSession session)
+        {
+            var s = await _MBFHIRepository.SaveAssessmentV2(session);
+
+            return s;
+        }
+
+        [HttpPost]
+        public async Task<bool> SaveForms(List<GeneralForm> forms)
+        {
+            var s = await _summaryRepository.SaveFormsAsync(forms);
+
+            return s;
+        }
+
+        [HttpPost]
+        public async Task<bool> SaveSummaries(List<SummaryModel> summaries)
+        {
+            var s = await _summaryRepository.SaveSummariesAsync(summaries);
+
+            return s;
+        }
+
+        [HttpPost]
+        public async Task<IActionResult> Upload(string code)
+        {
+            var baseUrl = await _MBFHIRepository.GetOnlineUrl();
+
+            //Upload Session
+            var sessionResult = await UploadSession(baseUrl.Url, code);
+
+            switch (sessionResult)
+            {
+                case "true":
+                    await UploadForms(baseUrl.Url, code);
+                    await UploadSummary(baseUrl.Url, code);
+
+                    var assessments = await _MBFHIRepository.GetAssessmentsAsync();
+
+                    return Json(new JsonModel()
+                    {
+                        IsValid = true,
+                        Toast = $"Uploaded successful."
+                    });
+                case "false":
+                    return Json(new JsonModel()
+                    {
+                        IsValid = false,
+                        Html = "",
+                        Toast = "Uploaded failed."
+                    });
+                default:
+                    return Json(new JsonModel
+                    {
+                        IsValid = false,
+                        Html = "",
+                        Toast = "Connection failed. Check/Update Online URL"
+                    });
+            }
+
+            
+        }
+
+
+        public async Task<string> UploadSession(string baseUrl, string code)
+        {
+            var url = baseUrl + "/Json/SaveSession";
+
+            var session = await _MBFHIRepository.GetAssessmentByCode(code);
+
+            var jsonContent = JsonConvert.SerializeObject(session);
+            var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
+
+            var output = await Post(url, content);
+
+            if(output.Equals("true")) //uploaded
+            {
+                await _MBFHIRepository.SetUploaded(0, code);
+            }
+
+            return output;
+        }
+
+        public async Task<bool> UploadForms(string baseUrl, string code)
+        {
+            var url = baseUrl + "/Json/SaveForms";
+
+            var forms = await _summaryRepository.GetFormsBySession(code);
+
+            var jsonContent = JsonConvert.SerializeObject(forms);
+            var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
+
+            using (var httpClient = new HttpClient())
+            {
+                using (var response = await httpClient.PostAsync(url, content))
+                {
+                    using (HttpContent input = response.Content)
+                    {
+                        var apiResponse = await input.ReadAsStringAsync();
+                        bool output = JsonConvert.DeserializeObject<bool>(apiResponse);
+
+                        if (output) //uploaded
+                        {
+                            await _MBFHIRepository.SetUploaded(1, code);
+                            return output;
+                        }
+                    }
+                }
+            }
+
+            return false;
+        }
+
+        public async Task<bool> UploadSummary(string baseUrl, string code)
+        {
+            var url = baseUrl + "/Json/SaveSummaries";
+
+            var summaries = await _summaryRepository.GetSummariesAsync(code);
+
+            var jsonContent = JsonConvert.SerializeObject(summaries);
+            var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
+
+            using (var httpClient = new HttpClient())
+            {
+                using (var response = await httpClient.PostAsync(url, content))
+                {
+                    using (HttpContent input = response.Content)
+                    {
+                        var apiResponse = await input.ReadAsStringAsync();
+                        bool output = JsonConvert.DeserializeObject<bool>(apiResponse);
+
+                        if (output) //uploaded
+                        {
+                            await _MBFHIRepository.SetUploaded(2, code);
+                            return output;
+                        }
+                    }
+                }
+            }
+
+            return false;
+        }
+
+        [HttpGet]
+        public async Task<List<MBFHIUsers>> GetUsers()
+        {
+            var output = await _MBFHIRepository.GetUsersAsync("");
+
+            return output;
+        }
+
+
+        [HttpGet]
+        public async Task<IActionResult> GetUsersFromOnline()
+        {
+            var baseUrl = (await _MBFHIRepository.GetOnlineUrl())?.ToString();
+            var url = baseUrl + "/Json/GetUsers";
+            var output = "";
+            try
+            {
+                var response = await new HttpClient().GetAsync(url);
+                var jsonResponse = await response.Content.ReadAsStringAsync();
+                var users = JsonConvert.DeserializeObject<List<MBFHIUsers>>(jsonResponse);
+
+                var saved = await _MBFHIRepository.SaveUsersAsync(users);
+
+                var totalSaved = saved;
+                var totalAttempt = users.Count;
+                var duplicate = totalAttempt - totalSaved;
+
+                output = $"{totalSaved}/{totalAttempt} Users Saved. {duplicate} duplicates.";
+
+                return Json(new JsonModel
+                {
+                    IsValid = true,
+                    Html = "",
+                    Toast = $"{output}"
+                });
+            }
+            catch (Exception e)
+            {
+                return Json(new JsonModel
+                {
+                    IsValid = false,
+                    Html = "",
+                    Toast = $"Connection to Online URL failed. \n Check Online Url"
+                });
+            }
+        }
+
+        [HttpGet]
+        public async Task<List<ResponseModel>> GetResponses()
+        {
+            var output = await _MBFHIRepository.GetResponsesAsync();
+
+            return output;
+        }
+
+
+        [HttpGet]
+        public async Task<IActionResult> GetResponsesFromOnline()
+        {
+            var baseUrl = (await _MBFHIRepository.GetOnlineUrl())?.ToString();
+            var url = baseUrl + "/Json/GetResponses";
+            var output = "";
+            try
+            {
+                var response = await new HttpClient().GetAsync(url);
+                var jsonResponse = await response.Content.ReadAsStringAsync();
+                var responses = JsonConvert.DeserializeObject<List<ResponseModel>>(jsonResponse);
+
+                var saved = await _MBFHIRepository.SaveResponses(responses);
+
+                var totalSaved = saved;
+                var totalAttempt = responses.Count;
+                var duplicate = totalAttempt - totalSaved;
+
+                output = $"{totalSaved}/{totalAttempt} Responses saved. {duplicate} duplicates.";
+
+                return Json(new JsonModel()
+                {
+                    IsValid = true,
+                    Html = "",
+                    Toast = $"{output}"
+                });
+
+            }
+            catch (Exception e)
+            {
+                return Json(new JsonModel
+                {
+                    IsValid = false,
+                    Html = "",
+                    Toast = $"Connection to Online URL failed. \n Check Online Url"
+                });
+            }
+        }
+
+        /// <summary>
+        /// Validate existing Users
+        /// </summary>
+        [HttpPost]
+        public async Task<MobileLogin> Login(string username, string password)
+        {
+            var (successful, user) = await _userService.ValidateUserCredentialsAsync(username, password);
+
+            if (successful)
+            {
+                var notif = $"{user.Username} : {user.Fullname} has logged in.";
+
+                await _hub.Clients.All.SendAsync("loginMobile", notif);
+
+                return new MobileLogin
+                {
+                    Id = user.Id,
+                    Fullname = user.Fullname,
+                    Username = user.Username,
+                    Code = 1
+                };
+            }
+
+            if (user == null)
+            {
+                return new MobileLogin
+                {
+                    Id = 0,
+                    Fullname = "",
+                    Username = "",
+                    Code = 2
+                }; //user or password is null
+            }
+
+            return new MobileLogin
+            {
+                Id = 0,
+                Fullname = "",
+                Username = "",
+                Code = 3
+            }; //invalid login
+        }
+
+        [HttpGet]
+        public async Task<List<Facility>> GetFacilities()
+        {
+            var output = await _MBFHIRepository.GetFacilitiesAsync();
+
+            return output;
+        }
+
+        public async Task<List<Province>> GetProvinces()
+        {
+            var output = await _addressRepository.GetProvincesAsync("");
+
+            return output;
+        }
+
+        public async Task<List<Muncity>> GetMuncities()
+        {
+            var output = await _addressRepository.GetMuncityAsync("");
+
+            return output;
+        }
+
+        public async Task<List<Barangay>> GetBarangays()
+        {
+            var output = await _addressRepository.GetBarangaysAsync("");
+
+            return output;
+        }
+
+        [HttpPost]
+        public async Task<bool> SaveForm()
+        {
+            var stream = Request.Body;
+            string notif = "";
+            bool result = false;
+
+            using (StreamReader reader = new StreamReader(Request.Body, Encoding.UTF8))
+            {
+                string command = await reader.ReadToEndAsync();
+
+                var model = JsonConvert.DeserializeObject<AssessmentSession>(command);
+
+                var createdAt = model.CreatedAt;
+                createdAt = createdAt.AddHours(DateTime.Now.Hour);
+                createdAt.AddMinutes(DateTime.Now.Minute);
+
+                var updatedAt = model.UpdatedAt;
+                updatedAt = updatedAt.AddHours(DateTime.Now.Hour);
+                updatedAt.AddMinutes(DateTime.Now.Minute);
+
+                result = await _MBFHIRepository.SaveAssessmentAsync(model);
+
+                notif = $"Facility: {model.FacilityName}<br>Session: {model.SessionId}<br>Uploaded Successfully!";
+            }
+
+            if (result)
+            {
+                await _hub.Clients.All.SendAsync("refreshAssessmentList", notif);
+            }
+
+            return result;
+        }
+
+        [HttpPost]
+        public async Task<bool> SaveAllForms(List<GeneralForm> forms)
+        {
+            var s = await _summaryRepository.SaveFormsAsync(forms);
+
+            return s;
+        }
+
+        public async Task<string> Post(string url, HttpContent content)
+        {
+            try
+            {
+                var httpClient = new HttpClient();
+
+                var response = await httpClient.PostAsync(url, content);
+
+                string apiResponse1 = await response.Content.ReadAsStringAsync();
+                var output = JsonConvert.DeserializeObject<bool>(apiResponse1);
+
+                return output.ToString().ToLowerInvariant();
+            }
+            catch (Exception e)
+            {
+               return e.Message;
+            }
+        }
+    }
+
+    [Authorize(Policy = "assessor")]
+    public class ResponseController : Controller
+    {
+        public IActionResult Index()
+        {
+            return View();
+        }
+    }
+}
