@@ -11,7 +11,6 @@ using MBFHI.Models;
 using MBFHI.Models.MobileModels;
 using MBFHI.Models.ViewModels;
 using MBFHI.Services;
-using MBFHI.Utils.Swagger;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
