@@ -872,7 +872,7 @@ namespace MBFHI.Data.Repositories
 
         public async Task<List<SummaryQuestionsModel>> GetSummaryQuestionsAsync()
         {
-            string query = "SELECT * FROM mbfhi.summary_question;";
+            string query = "SELECT * FROM mbfhi.summary_questions;";
             var questions = new List<SummaryQuestionsModel>();
 
             using (MySqlConnection connection = new MySqlConnection(_connectionString))

@@ -30,8 +30,9 @@ function antiforgery() {
     return new FormData(document.getElementById('antiforgery'));
 }
 
-// A JsonModel: its toast, its html in the dialog, and on isValid the dialog closes and the lists reload.
-async function handleAnswer(response) {
+// A JsonModel: its toast, its html in the dialog, and on isValid the dialog closes and the lists
+// reload, or take the html when the form names its list in data-target.
+async function handleAnswer(response, form) {
     const text = await response.text();
     let answer;
     try { answer = JSON.parse(text); } catch { answer = null; }
@@ -43,7 +44,8 @@ async function handleAnswer(response) {
     toast(answer.toast);
     if (answer.isValid) {
         modal.close();
-        reloadLists();
+        if (answer.html && form && form.dataset.target) document.getElementById(form.dataset.target).innerHTML = answer.html;
+        else reloadLists();
     } else if (answer.html) {
         showModal(answer.html);
     }
@@ -73,7 +75,8 @@ document.addEventListener('submit', async event => {
         loadList(document.getElementById(form.dataset.search), new URLSearchParams(new FormData(form)).toString());
     } else if (form.method === 'post' && (modal.contains(form) || form.dataset.ajax !== undefined)) {
         event.preventDefault();
-        await handleAnswer(await fetch(form.action, { method: 'POST', body: new FormData(form) }));
+        await handleAnswer(await fetch(form.action, { method: 'POST', body: new FormData(form) }), form);
+        if (form.dataset.ajax !== undefined) form.reset();
     }
 });
 
