@@ -10,6 +10,16 @@ namespace MBFHI
     public static class Helper
     {
         /// <summary>
+        /// The summary step keys that SummaryController reads, with the names that its Step action knows.
+        /// </summary>
+        public static readonly IReadOnlyList<KeyValuePair<string, string>> StepNames = new List<KeyValuePair<string, string>>
+        {
+            new("1", "Step I"), new("2", "Step II"), new("3", "Step III"), new("4", "Step IV"), new("5", "Step V"),
+            new("6", "Step VI"), new("7", "Step VII"), new("8", "Step VIII"), new("9", "Step IX"), new("10", "Step X"),
+            new("code", "Code Compliance"), new("MF", "Mother-friendly Care"), new("hiv", "HIV and Infant Feeding")
+        };
+
+        /// <summary>
         /// Renders a partial view of the controller to HTML, with the controller's ViewData and ModelState.
         /// </summary>
         public static string RenderRazorViewToString(Controller controller, string viewName, object model)

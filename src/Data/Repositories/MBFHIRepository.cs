@@ -428,9 +428,9 @@ namespace MBFHI.Data.Repositories
                     i++;
                 }
 
-                // Drops the trailing comma left after the last value tuple, before COMMIT is
-                // appended.
-                query = Helpers.RemoveLastChar(query);
+                // Replaces the trailing comma left after the last value tuple with the semicolon
+                // that ends the statement, before COMMIT is appended.
+                query = Helpers.RemoveLastChar(query) + ";";
             }
 
             query += "\nCOMMIT;";
