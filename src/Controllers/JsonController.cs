@@ -85,7 +85,7 @@ namespace MBFHI.Controllers
         }
 
         [HttpPost]
-        public async Task<bool> SaveSession(AssessmentSession session)
+        public async Task<bool> SaveSession([FromBody] AssessmentSession session)
         {
             var s = await _MBFHIRepository.SaveAssessmentV2(session);
 
@@ -93,7 +93,7 @@ namespace MBFHI.Controllers
         }
 
         [HttpPost]
-        public async Task<bool> SaveForms(List<GeneralForm> forms)
+        public async Task<bool> SaveForms([FromBody] List<GeneralForm> forms)
         {
             var s = await _summaryRepository.SaveFormsAsync(forms);
 
@@ -101,7 +101,7 @@ namespace MBFHI.Controllers
         }
 
         [HttpPost]
-        public async Task<bool> SaveSummaries(List<SummaryModel> summaries)
+        public async Task<bool> SaveSummaries([FromBody] List<SummaryModel> summaries)
         {
             var s = await _summaryRepository.SaveSummariesAsync(summaries);
 
@@ -172,7 +172,7 @@ namespace MBFHI.Controllers
         {
             var url = baseUrl + "/Json/SaveForms";
 
-            var forms = await _summaryRepository.GetFormsBySession(code);
+            var forms = await _summaryRepository.TestGetForm(code);
 
             var jsonContent = JsonConvert.SerializeObject(forms);
             var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
@@ -430,7 +430,7 @@ namespace MBFHI.Controllers
         }
 
         [HttpPost]
-        public async Task<bool> SaveAllForms(List<GeneralForm> forms)
+        public async Task<bool> SaveAllForms([FromBody] List<GeneralForm> forms)
         {
             var s = await _summaryRepository.SaveFormsAsync(forms);
 

@@ -19,9 +19,14 @@ public class AppFactory : WebApplicationFactory<Program>
 
     public T Get<T>() where T : notnull => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
 
-    public async Task<object?> Sql(string sql, params (string, object)[] args)
+    public Task<object?> Sql(string sql, params (string, object)[] args) => Run(Get<IOptions<ConnectionStrings>>().Value.Offline, sql, args);
+
+    /// <summary>The same on the online copy's database.</summary>
+    public Task<object?> OnlineSql(string sql, params (string, object)[] args) => Run(Get<IOptions<ConnectionStrings>>().Value.Online, sql, args);
+
+    private static async Task<object?> Run(string connectionString, string sql, (string, object)[] args)
     {
-        using var connection = new MySqlConnection(Get<IOptions<ConnectionStrings>>().Value.Offline);
+        using var connection = new MySqlConnection(connectionString);
         await connection.OpenAsync();
         using var command = new MySqlCommand(sql, connection);
         foreach (var (name, value) in args)

@@ -64,4 +64,67 @@ public class JsonControllerTests : IClassFixture<AppFactory>
         Assert.Single(await address.GetMuncityAsync(name + "Town"));
         Assert.Single(await address.GetBarangaysAsync(name + "Brgy"));
     }
+
+    private object Form(string code, string key, string response) => new
+    {
+        FormId = "F9", AssessorId = 1, WardNo = "2", QuestionNo = "3", SubQuestionNo = "", Response = response,
+        ResponseKeyPoint = "", ResponseText = "note", Key = key, RespondentNo = 4, SessionCode = code, CreatedAt = "2026-12-02T08:00:00"
+    };
+
+    private async Task<long> Count(string table, string code) =>
+        (long)(await _app.Sql($"SELECT COUNT(*) FROM mbfhi.{table} WHERE session_code = @c", ("@c", code)))!;
+
+    [Fact]
+    public async Task SaveForm_StoresSessionWithAnswers_AndSaveFormss_AddsAnswersOnlyToKnownSessions()
+    {
+        var assessments = await _app.Listen("refreshAssessmentList", 1);
+        var (code, _) = await AssessmentScreensTests.NewSession(_app);
+        await AppFactory.Heard(assessments, "refreshAssessmentList");
+        Assert.Equal(3, await Count("general_form", code));
+
+        var mobile = await _app.Listen("notifMobile", 1);
+        var more = await _client.PostAsJsonAsync("/Json/SaveFormss", new[] { Form(code, "2.1", "yes") });
+        Assert.True(await more.Content.ReadFromJsonAsync<bool>());
+        await AppFactory.Heard(mobile, "notifMobile");
+        Assert.Equal(4, await Count("general_form", code));
+
+        var unknown = AppFactory.Unique("S-");
+        var refused = await _client.PostAsJsonAsync("/Json/SaveFormss", new[] { Form(unknown, "2.1", "yes") });
+        Assert.False(await refused.Content.ReadFromJsonAsync<bool>());
+        Assert.Equal(0, await Count("general_form", unknown));
+    }
+
+    [Fact]
+    public async Task SaveSessionFormsAndSummaries_BindTheJsonBody()
+    {
+        var code = AppFactory.Unique("S-");
+        var session = new { AssessmentNo = 2, FacilityId = 1, SessionId = code, Uploaded = true, CreatedAt = "2026-12-03T09:00:00" };
+
+        Assert.True(await (await _client.PostAsJsonAsync("/Json/SaveSession", session)).Content.ReadFromJsonAsync<bool>());
+        Assert.True(await (await _client.PostAsJsonAsync("/Json/SaveSession", session)).Content.ReadFromJsonAsync<bool>());
+        Assert.Equal(1L, await _app.Sql("SELECT COUNT(*) FROM mbfhi.assessment_session WHERE session_id = @c AND uploaded = 1 AND created_at = '2026-12-03 09:00:00'", ("@c", code)));
+
+        Assert.True(await (await _client.PostAsJsonAsync("/Json/SaveForms", new[] { Form(code, "1.1", "yes") })).Content.ReadFromJsonAsync<bool>());
+        Assert.True(await (await _client.PostAsJsonAsync("/Json/SaveAllForms", new[] { Form(code, "1.2", "no") })).Content.ReadFromJsonAsync<bool>());
+        Assert.Equal(2L, await _app.Sql("SELECT COUNT(*) FROM mbfhi.general_form WHERE session_code = @c AND response IN ('yes', 'no')", ("@c", code)));
+
+        var summary = new { Step = "3", SummaryAns = true, Achievements = "a", RequiredImprovements = "r", RecommendImprovements = "c", SessionCode = code, CreatedAt = "2026-12-03T09:00:00", UpdatedAt = "2026-12-03T09:00:00" };
+        Assert.True(await (await _client.PostAsJsonAsync("/Json/SaveSummaries", new[] { summary })).Content.ReadFromJsonAsync<bool>());
+        var saved = Assert.Single(await _app.Get<ISummaryRepository>().GetSummariesAsync(code));
+        Assert.Equal(("a", "r", "c", true), (saved.Achievements, saved.RequiredImprovements, saved.RecommendImprovements, saved.SummaryAns));
+    }
+
+    [Fact]
+    public async Task GetFacilities_ShowsAmpersandAsAnd_AndSomethingReadsItsSession()
+    {
+        var name = AppFactory.Unique("Mother & Child ");
+        var id = Convert.ToInt32(await _app.Sql("INSERT INTO mbfhi.facility (name) VALUES (@n); SELECT LAST_INSERT_ID();", ("@n", name)));
+        await _app.Sql("INSERT IGNORE INTO mbfhi.assessment_session VALUES (0, 1, @f, '069-202105-001', 0, NOW(), NOW())", ("@f", id));
+
+        var facilities = await _client.GetFromJsonAsync<List<Facility>>("/Json/GetFacilities");
+        var session = await _client.GetFromJsonAsync<JsonElement>("/Json/Something");
+
+        Assert.Contains(facilities!, x => x.Id == id && x.Name == name.Replace("&", "and"));
+        Assert.Equal("069-202105-001", session.GetProperty("sessionId").GetString());
+    }
 }

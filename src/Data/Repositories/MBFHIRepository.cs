@@ -343,8 +343,8 @@ namespace MBFHI.Data.Repositories
         #region Assessments
 
         /// <summary>
-        /// Inserts only the session row, with five positional values. A database error yields false
-        /// instead of an exception.
+        /// Inserts only the session row, with the seven positional values that SaveAssessmentAsync
+        /// writes. A database error yields false instead of an exception.
         /// </summary>
         public async Task<bool> SaveAssessmentV2(AssessmentSession session)
         {
@@ -352,7 +352,7 @@ namespace MBFHI.Data.Repositories
             // reports success.
             string query = $"INSERT IGNORE INTO mbfhi.assessment_session VALUES " +
                 $"('0','{session.AssessmentNo}','{session.FacilityId}',@sessionId," +
-                $"'{session.Uploaded}')";
+                $"'{session.DbUploaded}','{session.DbCreatedAt}', '{session.DbCreatedAt}')";
 
             using (MySqlConnection connection = new MySqlConnection(_connectionString))
             {

@@ -44,6 +44,10 @@ namespace MBFHI.Data.Repositories
                         {
                             Id = Helpers.ToInt(reader["id"]),
                             Step = reader["step"].ToString(),
+                            SummaryAns = Helpers.ToBoolean(reader["summary_ans"]),
+                            Achievements = reader["achievements"].ToString(),
+                            RequiredImprovements = reader["improvements_rqd"].ToString(),
+                            RecommendImprovements = reader["improvements_reco"].ToString(),
                             SessionCode = reader["session_code"].ToString(),
                             Uploaded = Helpers.ToBoolean(reader["uploaded"]),                           
                             CreatedAt = Helpers.ToDateTime(reader["created_at"])
@@ -483,8 +487,8 @@ namespace MBFHI.Data.Repositories
         }
 
         /// <summary>
-        /// Each tuple has nine positional values matching the summary table's column order.
-        /// improvements_rqd is not among them, and uploaded is always stored as '1'.
+        /// Each tuple has ten positional values matching the summary table's column order, and
+        /// uploaded is always stored as '1'.
         /// </summary>
         public async Task<bool> SaveSummariesAsync(List<SummaryModel> summaries)
         {
@@ -495,13 +499,14 @@ namespace MBFHI.Data.Repositories
             foreach (var summary in summaries)
             {
                 query += $"(0,@step{i},@summaryAns{i}," +
-                $"@achievements{i},@recommendImprovements{i}," +
+                $"@achievements{i},@requiredImprovements{i},@recommendImprovements{i}," +
                 $"@sessionCode{i},'1'," +
                 $"@createdAt{i},@updatedAt{i}),";
 
                 parameters.Add(Param($"@step{i}", summary.Step));
                 parameters.Add(Param($"@summaryAns{i}", summary.SummaryAns));
                 parameters.Add(Param($"@achievements{i}", summary.Achievements));
+                parameters.Add(Param($"@requiredImprovements{i}", summary.RequiredImprovements));
                 parameters.Add(Param($"@recommendImprovements{i}", summary.RecommendImprovements));
                 parameters.Add(Param($"@sessionCode{i}", summary.SessionCode));
                 parameters.Add(Param($"@createdAt{i}", summary.CreatedAt));

@@ -1,5 +1,6 @@
 // Lists that load their partial ([data-list]), the dialog for partial forms ([data-modal]),
-// buttons that post and show the answer ([data-post]), and the SignalR messages of ChatHub.
+// buttons that post or get and show the answer ([data-post], [data-get]), and the SignalR
+// messages of ChatHub.
 const modal = document.getElementById('modal');
 
 function toast(text) {
@@ -52,12 +53,14 @@ async function handleAnswer(response, form) {
 }
 
 document.addEventListener('click', async event => {
-    const target = event.target.closest('[data-modal], [data-post], [data-page]');
+    const target = event.target.closest('[data-modal], [data-post], [data-get], [data-page]');
     if (!target) return;
     event.preventDefault();
     if (target.dataset.modal) {
         const response = await fetch(target.dataset.modal);
         showModal(await response.text());
+    } else if (target.dataset.get) {
+        await handleAnswer(await fetch(target.dataset.get));
     } else if (target.dataset.post) {
         await handleAnswer(await fetch(target.dataset.post, { method: 'POST', body: antiforgery() }));
     } else {
