@@ -112,10 +112,10 @@ public class AssessmentScreensTests : IClassFixture<AppFactory>
         var saved = await AppFactory.Post(head, "/Summary/SumbitSummary", fields);
 
         Assert.Equal($"/Assessment/Facility?session={code}", saved.Headers.Location?.OriginalString);
-        var summary = (await _app.Get<ISummaryRepository>().GetSummariesAsync(code)).Single();
+        var summary = (await repository.GetSummariesAsync(code)).Single();
         Assert.Equal(key, summary.Step);
         Assert.Contains("1 of 14", await head.GetStringAsync($"/Assessment/Facility?session={code}"));
-        var final = (await _app.Get<ISummaryRepository>().GetFinalSummary(code)).Single();
+        var final = (await repository.GetFinalSummary(code)).Single();
         Assert.Equal(("achieved", "required", "recommended", true), (final.Achievements, final.ImprovementsRequired, final.ImprovementsRecommended, final.SummaryAns));
         Assert.All(await read(), f => Assert.True(f.Response == "edited" || (f.ResponseKeyPoint == "x,y" && f.ResponseText == "t1")));
     }

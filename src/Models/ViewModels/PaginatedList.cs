@@ -5,7 +5,7 @@ using System.Linq;
 namespace MBFHI.Models.ViewModels
 {
     /// <summary>
-    /// One page of a list, with the action that the paging links call.
+    /// One page of a list, with the name of the action that made it.
     /// </summary>
     public class PaginatedList<T> : List<T>
     {
@@ -20,9 +20,6 @@ namespace MBFHI.Models.ViewModels
             Action = action;
             AddRange(items);
         }
-
-        public bool HasPreviousPage => PageIndex > 1;
-        public bool HasNextPage => PageIndex < TotalPages;
 
         public static PaginatedList<T> CreateAsync(List<T> source, string action, int pageIndex, int pageSize)
         {
