@@ -212,6 +212,10 @@ namespace MBFHI.Controllers
         [ValidateAntiForgeryToken]
         public async Task<IActionResult> ChangePassword(ChangePassModel model)
         {
+            // Only an account whose level is not above the signed-in user's may be changed here.
+            var target = await _MBFHIRepository.GetUserAsync(model.Id);
+            if (target == null || target.Level < int.Parse(User.FindFirstValue("level")))
+                return Forbid();
             var errors = ModelState.Values.SelectMany(x => x.Errors);
             if (ModelState.IsValid)
             {
@@ -246,6 +250,11 @@ namespace MBFHI.Controllers
         [ValidateAntiForgeryToken]
         public async Task<IActionResult> UpdateUser(UpdateUserModel model)
         {
+            var target = await _MBFHIRepository.GetUserAsync(model.Id);
+            if (target == null || target.Level < int.Parse(User.FindFirstValue("level")))
+                return Forbid();
+            // The level stays the stored one; the form's hidden field is not trusted.
+            model.Level = target.Level;
             // SelectMany is lazy, so this sequence is read only when enumerated, after the Remove
             // calls below have already changed ModelState.
             var errors = ModelState.Values.SelectMany(x => x.Errors);
@@ -299,6 +308,9 @@ namespace MBFHI.Controllers
         [ValidateAntiForgeryToken]
         public async Task<IActionResult> Delete(int useriId)
         {
+            var target = await _MBFHIRepository.GetUserAsync(useriId);
+            if (target == null || target.Level < int.Parse(User.FindFirstValue("level")))
+                return Forbid();
             await _MBFHIRepository.DeleteUserAsync(useriId);
             await _hub.Clients.All.SendAsync("refreshUsersList");
 

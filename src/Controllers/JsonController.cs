@@ -119,15 +119,15 @@ namespace MBFHI.Controllers
             switch (sessionResult)
             {
                 case "true":
-                    await UploadForms(baseUrl.Url, code);
-                    await UploadSummary(baseUrl.Url, code);
+                    var formsUploaded = await UploadForms(baseUrl.Url, code);
+                    var summariesUploaded = await UploadSummary(baseUrl.Url, code);
 
                     var assessments = await _MBFHIRepository.GetAssessmentsAsync();
 
                     return Json(new JsonModel()
                     {
-                        IsValid = true,
-                        Toast = $"Uploaded successful."
+                        IsValid = formsUploaded && summariesUploaded,
+                        Toast = formsUploaded && summariesUploaded ? $"Uploaded successful." : "Uploaded failed."
                     });
                 case "false":
                     return Json(new JsonModel()
@@ -173,6 +173,7 @@ namespace MBFHI.Controllers
             var url = baseUrl + "/Json/SaveForms";
 
             var forms = await _summaryRepository.TestGetForm(code);
+            if (forms.Count == 0) return true; // nothing to upload
 
             var jsonContent = JsonConvert.SerializeObject(forms);
             var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
@@ -203,6 +204,7 @@ namespace MBFHI.Controllers
             var url = baseUrl + "/Json/SaveSummaries";
 
             var summaries = await _summaryRepository.GetSummariesAsync(code);
+            if (summaries.Count == 0) return true; // nothing to upload
 
             var jsonContent = JsonConvert.SerializeObject(summaries);
             var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
@@ -240,7 +242,7 @@ namespace MBFHI.Controllers
         [HttpGet]
         public async Task<IActionResult> GetUsersFromOnline()
         {
-            var baseUrl = (await _MBFHIRepository.GetOnlineUrl())?.ToString();
+            var baseUrl = (await _MBFHIRepository.GetOnlineUrl())?.Url;
             var url = baseUrl + "/Json/GetUsers";
             var output = "";
             try
@@ -287,7 +289,7 @@ namespace MBFHI.Controllers
         [HttpGet]
         public async Task<IActionResult> GetResponsesFromOnline()
         {
-            var baseUrl = (await _MBFHIRepository.GetOnlineUrl())?.ToString();
+            var baseUrl = (await _MBFHIRepository.GetOnlineUrl())?.Url;
             var url = baseUrl + "/Json/GetResponses";
             var output = "";
             try
@@ -410,11 +412,11 @@ namespace MBFHI.Controllers
 
                 var createdAt = model.CreatedAt;
                 createdAt = createdAt.AddHours(DateTime.Now.Hour);
-                createdAt.AddMinutes(DateTime.Now.Minute);
+                model.CreatedAt = createdAt.AddMinutes(DateTime.Now.Minute);
 
                 var updatedAt = model.UpdatedAt;
                 updatedAt = updatedAt.AddHours(DateTime.Now.Hour);
-                updatedAt.AddMinutes(DateTime.Now.Minute);
+                model.UpdatedAt = updatedAt.AddMinutes(DateTime.Now.Minute);
 
                 result = await _MBFHIRepository.SaveAssessmentAsync(model);
 

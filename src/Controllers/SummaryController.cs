@@ -76,13 +76,27 @@ namespace MBFHI.Controllers
             return RedirectToAction(action,new { session = session });
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> SaveSummary(SummaryModel summary)
         {
             // The model errors are gathered before the validity check so the failure branch can
             // pass them to the view through ViewBag.Errors.
             var allErrors = ModelState.Values.SelectMany(x =>x.Errors);            
+            // Both the summaries list and the step form read the session from ViewBag.
+            ViewBag.SessionCode = summary.SessionCode;
             if (ModelState.IsValid)
             {
+                await _summaryRepository.SaveSummary(new SummaryViewModel
+                {
+                    Id = summary.Id,
+                    SessionCode = summary.SessionCode,
+                    Step = summary.Step,
+                    SummaryAnswer = summary.SummaryAns,
+                    Achievements = summary.Achievements,
+                    ImprovementsRequired = summary.RequiredImprovements,
+                    ImprovementsRecommended = summary.RecommendImprovements
+                });
                 var items = await _summaryRepository.GetSummariesAsync(summary.SessionCode);
                 // The client reads IsValid to decide what Html holds. When true, it is the
                 // refreshed summaries list for the session. When false, it is the step form shown
@@ -99,7 +113,7 @@ namespace MBFHI.Controllers
                 ViewBag.Errors = allErrors;
                 string actionName = "";
                 SummaryModel model = new SummaryModel();
-                // Step arrives as a digit string, such as "2", not as the roman step name. The
+                // Step arrives as the step key, such as "2" or "code", not as the step name. The
                 // form is shown again from the stored summary for that step and session, not from
                 // the values that were posted.
                 switch (summary.Step)
@@ -123,6 +137,42 @@ namespace MBFHI.Controllers
                         actionName = "StepIV";
                         var data4 = await _summaryRepository.GetSummaryByStep(4,summary.SessionCode);
                         model = data4;
+                        break;
+                    case "5":
+                        actionName = "StepV";
+                        model = await _summaryRepository.GetSummaryByStep(5, summary.SessionCode);
+                        break;
+                    case "6":
+                        actionName = "StepVI";
+                        model = await _summaryRepository.GetSummaryByStep(6, summary.SessionCode);
+                        break;
+                    case "7":
+                        actionName = "StepVII";
+                        model = await _summaryRepository.GetSummaryByStep(7, summary.SessionCode);
+                        break;
+                    case "8":
+                        actionName = "StepVIII";
+                        model = await _summaryRepository.GetSummaryByStep(8, summary.SessionCode);
+                        break;
+                    case "9":
+                        actionName = "StepIX";
+                        model = await _summaryRepository.GetSummaryByStep(9, summary.SessionCode);
+                        break;
+                    case "10":
+                        actionName = "StepX";
+                        model = await _summaryRepository.GetSummaryByStep(10, summary.SessionCode);
+                        break;
+                    case "code":
+                        actionName = "CodeCompliance";
+                        model = await _summaryRepository.GetSummaryByStep("code", summary.SessionCode);
+                        break;
+                    case "MF":
+                        actionName = "MotherFriendlyCare";
+                        model = await _summaryRepository.GetSummaryByStep("MF", summary.SessionCode);
+                        break;
+                    case "hiv":
+                        actionName = "HIVBabyFeeding";
+                        model = await _summaryRepository.GetSummaryByStep("hiv", summary.SessionCode);
                         break;
                 }
                 return Json(new JsonModel()
@@ -245,7 +295,7 @@ namespace MBFHI.Controllers
         }
 
         /// <summary>
-        /// Only this action checks the antiforgery token, so the posting form must include it.
+        /// The antiforgery token is checked, so the posting form must include it.
         /// </summary>
         [HttpPost]
         [ValidateAntiForgeryToken]
@@ -258,6 +308,8 @@ namespace MBFHI.Controllers
                 return RedirectToAction("Facility", "Assessment", new {session = model.SessionCode});
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<ActionResult> UpdateGeneralForm(GeneralForm form)
         {
             var isSuccess = await _summaryRepository.UpdateFormAsync(form);

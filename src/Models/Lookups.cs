@@ -48,8 +48,6 @@ namespace MBFHI.Models
     {
         public string Type { get; set; }
         public string Url { get; set; }
-
-        public override string ToString() => Url;
     }
 
     /// <summary>

@@ -142,21 +142,39 @@ public class AssessmentScreensTests : IClassFixture<AppFactory>
     {
         var head = await _app.SignedIn(2, "head assessor");
         var (code, _) = await NewSession(_app);
-        await _app.Sql("INSERT INTO mbfhi.summary (step, session_code) VALUES ('2', @c)", ("@c", code));
 
-        var valid = await (await AppFactory.Post(head, "/Summary/SaveSummary", new() { ["SessionCode"] = code, ["Step"] = "2" })).Content.ReadFromJsonAsync<JsonElement>();
+        var valid = await (await AppFactory.Post(head, "/Summary/SaveSummary", new() { ["SessionCode"] = code, ["Step"] = "2", ["Achievements"] = "kept" })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(valid.GetProperty("isValid").GetBoolean());
         Assert.Contains("Step II", valid.GetProperty("html").GetString());
+        Assert.Equal("kept", (await _app.Get<ISummaryRepository>().GetSummariesAsync(code)).Single().Achievements);
 
-        var invalid = await (await AppFactory.Post(head, "/Summary/SaveSummary", new() { ["SessionCode"] = code, ["Step"] = "2", ["SummaryAns"] = "maybe" })).Content.ReadFromJsonAsync<JsonElement>();
+        var invalid = await (await AppFactory.Post(head, "/Summary/SaveSummary", new() { ["SessionCode"] = code, ["Step"] = "5", ["SummaryAns"] = "maybe" })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.False(invalid.GetProperty("isValid").GetBoolean());
         Assert.Equal("Enter Required fields", invalid.GetProperty("toast").GetString());
-        Assert.Contains("<h1>Step II</h1>", invalid.GetProperty("html").GetString());
+        Assert.Contains("<h1>Step V</h1>", invalid.GetProperty("html").GetString());
+        Assert.Contains($"name=\"SessionCode\" value=\"{code}\"", invalid.GetProperty("html").GetString());
 
         var form = (await _app.Get<ISummaryRepository>().GetSummaryByStep(1, code)).FormsSummaries.First();
         var updated = await AppFactory.Post(head, "/Summary/UpdateGeneralForm", new() { ["Id"] = form.Id.ToString(), ["Response"] = "changed" });
         Assert.True(await updated.Content.ReadFromJsonAsync<bool>());
         Assert.Equal("changed", (await _app.Get<ISummaryRepository>().GetSummaryByStep(1, code)).FormsSummaries.First().Response);
+    }
+
+    [Fact]
+    public async Task SumbitSummary_WithAnAnswerTooLongToStore_SavesNothing()
+    {
+        var head = await _app.SignedIn(2, "head assessor");
+        var (code, _) = await NewSession(_app);
+        var form = (await _app.Get<ISummaryRepository>().GetSummaryByStep(1, code)).FormsSummaries.First();
+
+        var failed = await AppFactory.Post(head, "/Summary/SumbitSummary", new()
+        {
+            ["SessionCode"] = code, ["Step"] = "1", ["Achievements"] = "a",
+            ["GeneralForm[0].Id"] = form.Id.ToString(), ["GeneralForm[0].Response"] = "yes", ["GeneralForm[0].ResponseText"] = new string('x', 70000)
+        });
+
+        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+        Assert.Empty(await _app.Get<ISummaryRepository>().GetSummariesAsync(code));
     }
 
     [Fact]

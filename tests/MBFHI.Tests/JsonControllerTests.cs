@@ -78,9 +78,14 @@ public class JsonControllerTests : IClassFixture<AppFactory>
     public async Task SaveForm_StoresSessionWithAnswers_AndSaveFormss_AddsAnswersOnlyToKnownSessions()
     {
         var assessments = await _app.Listen("refreshAssessmentList", 1);
+        var before = DateTime.Now;
         var (code, _) = await AssessmentScreensTests.NewSession(_app);
+        var after = DateTime.Now;
         await AppFactory.Heard(assessments, "refreshAssessmentList");
         Assert.Equal(3, await Count("general_form", code));
+        // The tablet sends the date alone; the hour and minute of the upload are added.
+        var created = (DateTime)(await _app.Sql("SELECT created_at FROM mbfhi.assessment_session WHERE session_id = @c", ("@c", code)))!;
+        Assert.InRange(created, new DateTime(2026, 12, 1, before.Hour, before.Minute, 0), new DateTime(2026, 12, 1, after.Hour, after.Minute, 0));
 
         var mobile = await _app.Listen("notifMobile", 1);
         var more = await _client.PostAsJsonAsync("/Json/SaveFormss", new[] { Form(code, "2.1", "yes") });
@@ -112,6 +117,8 @@ public class JsonControllerTests : IClassFixture<AppFactory>
         Assert.True(await (await _client.PostAsJsonAsync("/Json/SaveSummaries", new[] { summary })).Content.ReadFromJsonAsync<bool>());
         var saved = Assert.Single(await _app.Get<ISummaryRepository>().GetSummariesAsync(code));
         Assert.Equal(("a", "r", "c", true), (saved.Achievements, saved.RequiredImprovements, saved.RecommendImprovements, saved.SummaryAns));
+        var tooLong = summary with { Achievements = new string('x', 70000) };
+        Assert.False(await (await _client.PostAsJsonAsync("/Json/SaveSummaries", new[] { tooLong })).Content.ReadFromJsonAsync<bool>());
     }
 
     [Fact]

@@ -74,7 +74,8 @@ public class SyncTests : IClassFixture<OnlineCopy>
         Assert.Equal("Uploaded successful.", await Toast(await _client.PostAsync($"/Json/Upload?code={code}", null)));
 
         var online = (string sql) => _app.OnlineSql(sql, ("@c", code));
-        Assert.Equal(1L, await online("SELECT COUNT(*) FROM mbfhi.assessment_session WHERE session_id = @c AND created_at = '2026-12-01'"));
+        var created = await _app.Sql("SELECT created_at FROM mbfhi.assessment_session WHERE session_id = @c", ("@c", code));
+        Assert.Equal(created, await online("SELECT created_at FROM mbfhi.assessment_session WHERE session_id = @c"));
         Assert.Equal(3L, await online("SELECT COUNT(*) FROM mbfhi.general_form WHERE session_code = @c"));
         Assert.Equal("yes", await online("SELECT response FROM mbfhi.general_form WHERE session_code = @c AND `key` = '1.1'"));
         Assert.Equal("a,b", await online("SELECT response_keypoint FROM mbfhi.general_form WHERE session_code = @c AND `key` = '1.2'"));

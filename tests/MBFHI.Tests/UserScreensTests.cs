@@ -37,6 +37,7 @@ public class UserScreensTests : IClassFixture<AppFactory>
         await AppFactory.Heard(heard, "refreshUsersList");
         var user = await repository.GetUserAsync(username);
         Assert.Equal(3, user.Level);
+        Assert.True(await ((MBFHI.Data.Repositories.MBFHIRepository)repository).UsernameExists(username));
         Assert.Contains(username, await admin.GetStringAsync($"/Admin/ViewUsersPartial?name={first}"));
 
         var taken = Account((await _app.NewUser(2)).Username, first, "assessor");
@@ -101,5 +102,11 @@ public class UserScreensTests : IClassFixture<AppFactory>
         Assert.Contains(assessor, list);
         Assert.DoesNotContain(other, list);
         Assert.Equal(2, (await _app.Get<IMBFHIRepository>().GetUserAsync(other)).Level);
+
+        var id = (await _app.Get<IMBFHIRepository>().GetUserAsync(assessor)).Id.ToString();
+        await PostJson(head, "/Assessment/ChangePassword", new() { ["Id"] = id, ["Password"] = "newpw1", ["ConfirmPassword"] = "newpw1" });
+        Assert.True((await _app.Get<IUserService>().ValidateUserCredentialsAsync(assessor, "newpw1")).successful);
+        await PostJson(head, "/Assessment/Delete", new() { ["useriId"] = id });
+        Assert.Null(await _app.Get<IMBFHIRepository>().GetUserAsync(assessor));
     }
 }

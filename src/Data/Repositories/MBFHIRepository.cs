@@ -230,7 +230,7 @@ namespace MBFHI.Data.Repositories
                 await connection.CloseAsync();
             }
 
-            return ctr > 1;
+            return ctr > 0;
         }
 
         /// <summary>
@@ -422,9 +422,9 @@ namespace MBFHI.Data.Repositories
                     // Indexed names such as @response0 and @response1 keep each row's parameters
                     // distinct within the one command.
                     parameters.Add(new MySqlParameter($"@response{i}", (object)form.Response ?? DBNull.Value));
-                    parameters.Add(new MySqlParameter($"@keyPoint{i}", form.ResponseKeyPoint ?? "NULL"));
-                    parameters.Add(new MySqlParameter($"@responseText{i}", form.ResponseText ?? "NULL"));
-                    parameters.Add(new MySqlParameter($"@key{i}", form.Key ?? "NULL"));
+                    parameters.Add(new MySqlParameter($"@keyPoint{i}", (object)form.ResponseKeyPoint ?? DBNull.Value));
+                    parameters.Add(new MySqlParameter($"@responseText{i}", (object)form.ResponseText ?? DBNull.Value));
+                    parameters.Add(new MySqlParameter($"@key{i}", (object)form.Key ?? DBNull.Value));
                     i++;
                 }
 

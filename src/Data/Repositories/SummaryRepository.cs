@@ -94,10 +94,9 @@ namespace MBFHI.Data.Repositories
 
                     var reader = await command.ExecuteReaderAsync();
 
-                    // The loop stops at the first result set that has no rows. If the step has no
-                    // form answers, the summary result set is never read, and the model comes back
-                    // with an empty list and no summary fields.
-                    while (reader.HasRows)
+                    // Both result sets are read, so a step with no form answers still gets its
+                    // summary fields.
+                    do
                     {
                         // The result sets are told apart by the name of their second column. Only
                         // the form query has form_id there, so renaming or reordering that column
@@ -145,11 +144,10 @@ namespace MBFHI.Data.Repositories
                             }
                            
                         }
-
-                        // Moves to the summary result set. After the last set, HasRows is false,
-                        // which ends the outer loop.
-                        await reader.NextResultAsync();
                     }
+                    // Moves to the summary result set. After the last set, NextResultAsync is
+                    // false, which ends the outer loop.
+                    while (await reader.NextResultAsync());
 
                     await reader.CloseAsync();
                 }
@@ -193,9 +191,9 @@ namespace MBFHI.Data.Repositories
 
                     var reader = await command.ExecuteReaderAsync();
 
-                    // Same rule as the int overload: the loop ends at the first empty result set,
-                    // and the result sets are told apart by column name.
-                    while (reader.HasRows)
+                    // Same rule as the int overload: both result sets are read, and they are
+                    // told apart by column name.
+                    do
                     {
                         var isForm = reader.GetName(1) == "form_id";
 
@@ -234,9 +232,8 @@ namespace MBFHI.Data.Repositories
                                 summary.UpdatedAt = Helpers.ToDateTime(reader["updated_at"]);
                             }                           
                         }
-
-                        await reader.NextResultAsync();
                     }
+                    while (await reader.NextResultAsync());
 
                     await reader.CloseAsync();
                 }
@@ -514,11 +511,8 @@ namespace MBFHI.Data.Repositories
                 i++;
             }
 
-            // Errors are only logged by UpdateQueryAsync, so this method reports true even when
-            // nothing was inserted.
-            await UpdateQueryAsync(Helpers.RemoveLastChar(query), parameters);
-
-            return true;
+            // False when the insert fails, as it does for an empty list.
+            return await UpdateQueryWithBoolAsync(Helpers.RemoveLastChar(query), parameters);
         }
 
         /// <summary>
@@ -601,8 +595,8 @@ namespace MBFHI.Data.Repositories
                 i++;
             }
 
-            // Without a transaction, statements before a failing one in the batch stay applied.
-            // The failure is logged and not raised to the caller.
+            // The batch runs in one transaction: a failing statement undoes the others, and the
+            // error reaches the caller.
             await UpdateQueryAsync(query.ToString(), parameters);
         }
 
@@ -615,8 +609,8 @@ namespace MBFHI.Data.Repositories
         }
 
         /// <summary>
-        /// Runs a non-query and swallows any exception after writing its message and the inner
-        /// message to the console. Callers get no signal of failure.
+        /// Runs a non-query in a transaction. On an exception it writes the message and the inner
+        /// message to the console, rolls back and rethrows.
         /// </summary>
         private async Task UpdateQueryAsync(string query, List<MySqlParameter> parameters)
         {
@@ -624,7 +618,8 @@ namespace MBFHI.Data.Repositories
             {
                 connection.Open();
 
-                using (var command = new MySqlCommand(query, connection))
+                using (var transaction = await connection.BeginTransactionAsync())
+                using (var command = new MySqlCommand(query, connection, transaction))
                 {
                     foreach (var parameter in parameters)
                     {
@@ -634,6 +629,7 @@ namespace MBFHI.Data.Repositories
                     try
                     {
                         await command.ExecuteNonQueryAsync();
+                        await transaction.CommitAsync();
                     }
                     catch (Exception e)
                     {
@@ -643,6 +639,8 @@ namespace MBFHI.Data.Repositories
                         {
                             Console.WriteLine(e.InnerException.Message);
                         }
+
+                        throw;
                     }
                 }
 
