@@ -212,9 +212,7 @@ namespace MBFHI.Controllers
         [ValidateAntiForgeryToken]
         public async Task<IActionResult> ChangePassword(ChangePassModel model)
         {
-            // Only an account whose level is not above the signed-in user's may be changed here.
-            var target = await _MBFHIRepository.GetUserAsync(model.Id);
-            if (target == null || target.Level < int.Parse(User.FindFirstValue("level")))
+            if (await UserWithinRightsAsync(model.Id) == null)
                 return Forbid();
             var errors = ModelState.Values.SelectMany(x => x.Errors);
             if (ModelState.IsValid)
@@ -250,8 +248,8 @@ namespace MBFHI.Controllers
         [ValidateAntiForgeryToken]
         public async Task<IActionResult> UpdateUser(UpdateUserModel model)
         {
-            var target = await _MBFHIRepository.GetUserAsync(model.Id);
-            if (target == null || target.Level < int.Parse(User.FindFirstValue("level")))
+            var target = await UserWithinRightsAsync(model.Id);
+            if (target == null)
                 return Forbid();
             // The level stays the stored one; the form's hidden field is not trusted.
             model.Level = target.Level;
@@ -308,8 +306,7 @@ namespace MBFHI.Controllers
         [ValidateAntiForgeryToken]
         public async Task<IActionResult> Delete(int useriId)
         {
-            var target = await _MBFHIRepository.GetUserAsync(useriId);
-            if (target == null || target.Level < int.Parse(User.FindFirstValue("level")))
+            if (await UserWithinRightsAsync(useriId) == null)
                 return Forbid();
             await _MBFHIRepository.DeleteUserAsync(useriId);
             await _hub.Clients.All.SendAsync("refreshUsersList");
@@ -319,6 +316,16 @@ namespace MBFHI.Controllers
                 IsValid = true,
                 Toast = "Delete Successful"
             });
+        }
+
+        /// <summary>
+        /// The account when its level is not above the signed-in user's, as only those may be
+        /// changed here; null otherwise, or when no account has this id.
+        /// </summary>
+        private async Task<UpdateUserModel> UserWithinRightsAsync(int id)
+        {
+            var user = await _MBFHIRepository.GetUserAsync(id);
+            return user != null && user.Level >= int.Parse(User.FindFirstValue("level")) ? user : null;
         }
 
     }
