@@ -68,7 +68,7 @@ namespace MBFHI.Data.Repositories
                     if (!string.IsNullOrEmpty(q))
                         command.Parameters.AddWithValue("@q", q);
 
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
 
                     while (await reader.ReadAsync())
                     {

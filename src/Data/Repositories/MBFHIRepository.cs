@@ -57,7 +57,7 @@ namespace MBFHI.Data.Repositories
                     if (!string.IsNullOrEmpty(q))
                         command.Parameters.AddWithValue("@q", q);
 
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
 
                     while (await reader.ReadAsync())
                     {
@@ -104,7 +104,7 @@ namespace MBFHI.Data.Repositories
                 {
                     command.Parameters.AddWithValue("@username", username ?? "");
 
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
 
                     while (await reader.ReadAsync())
                     {
@@ -148,9 +148,9 @@ namespace MBFHI.Data.Repositories
             {
                 await connection.OpenAsync();
 
-                using (MySqlCommand command = new MySqlCommand(query.ToString(), connection))
+                using (MySqlCommand command = new MySqlCommand(query, connection))
                 {
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
 
                     while (await reader.ReadAsync())
                     {
@@ -199,7 +199,7 @@ namespace MBFHI.Data.Repositories
         public async Task<bool> UpdateUserLoginAsync(int id)
         {
             var s = $"UPDATE mbfhi.users SET last_login = '{Helpers.DatabaseTime(DateTime.Now)}' WHERE id = {id}";
-            await UpdateQueryAsync(s.ToString());
+            await UpdateQueryAsync(s);
 
             return true;
         }
@@ -220,7 +220,7 @@ namespace MBFHI.Data.Repositories
                 {
                     command.Parameters.AddWithValue("@username", username ?? "");
 
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
 
                     while (await reader.ReadAsync())
                     {
@@ -478,7 +478,7 @@ namespace MBFHI.Data.Repositories
                 await connection.OpenAsync();
                 using (MySqlCommand command = new MySqlCommand(query, connection))
                 {
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
                     while (await reader.ReadAsync())
                     {
                         sessions.Add(new AssessmentSession
@@ -522,7 +522,7 @@ namespace MBFHI.Data.Repositories
                 await connection.OpenAsync();
                 using (MySqlCommand command = new MySqlCommand(query, connection))
                 {
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
                     while (await reader.ReadAsync())
                     {
                         sessions.Add(new AssessmentSession
@@ -567,7 +567,7 @@ namespace MBFHI.Data.Repositories
                 {
                     command.Parameters.AddWithValue("@sessionCode", sessionCode ?? "");
 
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
 
                     while (await reader.ReadAsync())
                     {
@@ -609,7 +609,7 @@ namespace MBFHI.Data.Repositories
 
                 using (MySqlCommand command = new MySqlCommand(query, connection))
                 {
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
 
                     while (await reader.ReadAsync())
                     {
@@ -641,7 +641,7 @@ namespace MBFHI.Data.Repositories
 
                 using (MySqlCommand command = new MySqlCommand(query, connection))
                 {
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
 
                     while (await reader.ReadAsync())
                     {
@@ -672,7 +672,7 @@ namespace MBFHI.Data.Repositories
 
                 using (MySqlCommand command = new MySqlCommand(query, connection))
                 {
-                    MySqlDataReader reader = (MySqlDataReader)command.ExecuteReader();
+                    MySqlDataReader reader = command.ExecuteReader();
 
                     while (reader.Read())
                     {
@@ -881,7 +881,7 @@ namespace MBFHI.Data.Repositories
 
                 using (MySqlCommand command = new MySqlCommand(query, connection))
                 {
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
 
                     while (await reader.ReadAsync())
                     {
@@ -915,7 +915,7 @@ namespace MBFHI.Data.Repositories
 
                 using (MySqlCommand command = new MySqlCommand(query, connection))
                 {
-                    MySqlDataReader reader = (MySqlDataReader)command.ExecuteReader();
+                    MySqlDataReader reader = command.ExecuteReader();
 
                     while (reader.Read())
                     {
@@ -970,7 +970,7 @@ namespace MBFHI.Data.Repositories
 
                 using (MySqlCommand command = new MySqlCommand(query, connection))
                 {
-                    MySqlDataReader reader = (MySqlDataReader)await command.ExecuteReaderAsync();
+                    MySqlDataReader reader = await command.ExecuteReaderAsync();
                     while (await reader.ReadAsync())
                     {
                         designations.Add(reader["designation"].ToString());
