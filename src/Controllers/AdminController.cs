@@ -197,16 +197,14 @@ namespace MBFHI.Controllers
         [ValidateAntiForgeryToken]
         public async Task<string> AddResponse(string response)
         {
-            var iError = await _MBFHIRepository.AddResponse(response);
-            return iError;
+            return await _MBFHIRepository.AddResponse(response);
         }
 
         [HttpPost]
         [ValidateAntiForgeryToken]
         public async Task<string> DeleteResponse(int id)
         {
-            var result = await _MBFHIRepository.DeleteResponseById(id);
-            return result;
+            return await _MBFHIRepository.DeleteResponseById(id);
         }
 
         [HttpGet]

@@ -44,7 +44,6 @@ namespace MBFHI.Controllers
 
         public async Task<ActionResult> SaveFormss()
         {
-            var stream = Request.Body;
             string notif = "New forms uploaded from Tab";
             bool result = false;
 
@@ -87,25 +86,19 @@ namespace MBFHI.Controllers
         [HttpPost]
         public async Task<bool> SaveSession([FromBody] AssessmentSession session)
         {
-            var s = await _MBFHIRepository.SaveAssessmentV2(session);
-
-            return s;
+            return await _MBFHIRepository.SaveAssessmentV2(session);
         }
 
         [HttpPost]
         public async Task<bool> SaveForms([FromBody] List<GeneralForm> forms)
         {
-            var s = await _summaryRepository.SaveFormsAsync(forms);
-
-            return s;
+            return await _summaryRepository.SaveFormsAsync(forms);
         }
 
         [HttpPost]
         public async Task<bool> SaveSummaries([FromBody] List<SummaryModel> summaries)
         {
-            var s = await _summaryRepository.SaveSummariesAsync(summaries);
-
-            return s;
+            return await _summaryRepository.SaveSummariesAsync(summaries);
         }
 
         [HttpPost]
@@ -233,9 +226,7 @@ namespace MBFHI.Controllers
         [HttpGet]
         public async Task<List<MBFHIUsers>> GetUsers()
         {
-            var output = await _MBFHIRepository.GetUsersAsync("");
-
-            return output;
+            return await _MBFHIRepository.GetUsersAsync("");
         }
 
 
@@ -253,17 +244,16 @@ namespace MBFHI.Controllers
 
                 var saved = await _MBFHIRepository.SaveUsersAsync(users);
 
-                var totalSaved = saved;
                 var totalAttempt = users.Count;
-                var duplicate = totalAttempt - totalSaved;
+                var duplicate = totalAttempt - saved;
 
-                output = $"{totalSaved}/{totalAttempt} Users Saved. {duplicate} duplicates.";
+                output = $"{saved}/{totalAttempt} Users Saved. {duplicate} duplicates.";
 
                 return Json(new JsonModel
                 {
                     IsValid = true,
                     Html = "",
-                    Toast = $"{output}"
+                    Toast = output
                 });
             }
             catch (Exception e)
@@ -280,9 +270,7 @@ namespace MBFHI.Controllers
         [HttpGet]
         public async Task<List<ResponseModel>> GetResponses()
         {
-            var output = await _MBFHIRepository.GetResponsesAsync();
-
-            return output;
+            return await _MBFHIRepository.GetResponsesAsync();
         }
 
 
@@ -300,17 +288,16 @@ namespace MBFHI.Controllers
 
                 var saved = await _MBFHIRepository.SaveResponses(responses);
 
-                var totalSaved = saved;
                 var totalAttempt = responses.Count;
-                var duplicate = totalAttempt - totalSaved;
+                var duplicate = totalAttempt - saved;
 
-                output = $"{totalSaved}/{totalAttempt} Responses saved. {duplicate} duplicates.";
+                output = $"{saved}/{totalAttempt} Responses saved. {duplicate} duplicates.";
 
                 return Json(new JsonModel()
                 {
                     IsValid = true,
                     Html = "",
-                    Toast = $"{output}"
+                    Toast = output
                 });
 
             }
@@ -371,36 +358,27 @@ namespace MBFHI.Controllers
         [HttpGet]
         public async Task<List<Facility>> GetFacilities()
         {
-            var output = await _MBFHIRepository.GetFacilitiesAsync();
-
-            return output;
+            return await _MBFHIRepository.GetFacilitiesAsync();
         }
 
         public async Task<List<Province>> GetProvinces()
         {
-            var output = await _addressRepository.GetProvincesAsync("");
-
-            return output;
+            return await _addressRepository.GetProvincesAsync("");
         }
 
         public async Task<List<Muncity>> GetMuncities()
         {
-            var output = await _addressRepository.GetMuncityAsync("");
-
-            return output;
+            return await _addressRepository.GetMuncityAsync("");
         }
 
         public async Task<List<Barangay>> GetBarangays()
         {
-            var output = await _addressRepository.GetBarangaysAsync("");
-
-            return output;
+            return await _addressRepository.GetBarangaysAsync("");
         }
 
         [HttpPost]
         public async Task<bool> SaveForm()
         {
-            var stream = Request.Body;
             string notif = "";
             bool result = false;
 
@@ -410,13 +388,8 @@ namespace MBFHI.Controllers
 
                 var model = JsonConvert.DeserializeObject<AssessmentSession>(command);
 
-                var createdAt = model.CreatedAt;
-                createdAt = createdAt.AddHours(DateTime.Now.Hour);
-                model.CreatedAt = createdAt.AddMinutes(DateTime.Now.Minute);
-
-                var updatedAt = model.UpdatedAt;
-                updatedAt = updatedAt.AddHours(DateTime.Now.Hour);
-                model.UpdatedAt = updatedAt.AddMinutes(DateTime.Now.Minute);
+                model.CreatedAt = model.CreatedAt.AddHours(DateTime.Now.Hour).AddMinutes(DateTime.Now.Minute);
+                model.UpdatedAt = model.UpdatedAt.AddHours(DateTime.Now.Hour).AddMinutes(DateTime.Now.Minute);
 
                 result = await _MBFHIRepository.SaveAssessmentAsync(model);
 
@@ -434,9 +407,7 @@ namespace MBFHI.Controllers
         [HttpPost]
         public async Task<bool> SaveAllForms([FromBody] List<GeneralForm> forms)
         {
-            var s = await _summaryRepository.SaveFormsAsync(forms);
-
-            return s;
+            return await _summaryRepository.SaveFormsAsync(forms);
         }
 
         public async Task<string> Post(string url, HttpContent content)

@@ -120,23 +120,19 @@ namespace MBFHI.Controllers
                 {
                     case "1":
                         actionName = "StepI";
-                        var data = await _summaryRepository.GetSummaryByStep(1,summary.SessionCode);
-                        model = data;
+                        model = await _summaryRepository.GetSummaryByStep(1,summary.SessionCode);
                         break;
                     case "2":
                         actionName = "StepII";
-                        var data2 = await _summaryRepository.GetSummaryByStep(2,summary.SessionCode);
-                        model = data2;
+                        model = await _summaryRepository.GetSummaryByStep(2,summary.SessionCode);
                         break;
                     case "3":
                         actionName = "StepIII";
-                        var data3 = await _summaryRepository.GetSummaryByStep(3,summary.SessionCode);
-                        model = data3;
+                        model = await _summaryRepository.GetSummaryByStep(3,summary.SessionCode);
                         break;
                     case "4":
                         actionName = "StepIV";
-                        var data4 = await _summaryRepository.GetSummaryByStep(4,summary.SessionCode);
-                        model = data4;
+                        model = await _summaryRepository.GetSummaryByStep(4,summary.SessionCode);
                         break;
                     case "5":
                         actionName = "StepV";

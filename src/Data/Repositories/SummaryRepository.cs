@@ -464,9 +464,7 @@ namespace MBFHI.Data.Repositories
 
             // The trailing comma after the last tuple has to go before the query can run. With an
             // empty list, no tuple exists, the statement fails, and false is returned.
-            var result = await UpdateQueryWithBoolAsync(Helpers.RemoveLastChar(query), parameters);
-
-            return result;
+            return await UpdateQueryWithBoolAsync(Helpers.RemoveLastChar(query), parameters);
         }
 
         /// <summary>
@@ -478,9 +476,7 @@ namespace MBFHI.Data.Repositories
             $"SET response = @response " +
             $"WHERE id = {form.Id};";
 
-            var result2 = await UpdateQueryWithBoolAsync(query, new List<MySqlParameter> { Param("@response", form.Response) });
-
-            return result2;
+            return await UpdateQueryWithBoolAsync(query, new List<MySqlParameter> { Param("@response", form.Response) });
         }
 
         /// <summary>
