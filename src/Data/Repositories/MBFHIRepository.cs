@@ -198,8 +198,8 @@ namespace MBFHI.Data.Repositories
         /// </summary>
         public async Task<bool> UpdateUserLoginAsync(int id)
         {
-            var s = $"UPDATE mbfhi.users SET last_login = '{Helpers.DatabaseTime(DateTime.Now)}' WHERE id = {id}";
-            await UpdateQueryAsync(s);
+            var query = $"UPDATE mbfhi.users SET last_login = '{Helpers.DatabaseTime(DateTime.Now)}' WHERE id = {id}";
+            await UpdateQueryAsync(query);
 
             return true;
         }
@@ -292,14 +292,14 @@ namespace MBFHI.Data.Repositories
         /// </summary>
         public async Task<bool> SaveUserAsync(MBFHIUsers user)
         {
-            var s = $"REPLACE INTO mbfhi.users VALUES " +
+            var query = $"REPLACE INTO mbfhi.users VALUES " +
                 $"('{user.Id}','{user.Level}',@username," +
                 $"@password,@fname,@mname," +
                 $"@lname,@contactNo,@email," +
                 $"@designation,'{user.DBLastLogin()}','{user.DBCreatedAt()}'," +
                 $"'{user.DBUpdatedAt()}')";
 
-            await UpdateQueryAsync(s,
+            await UpdateQueryAsync(query,
                 new MySqlParameter("@username", user.Username ?? ""),
                 new MySqlParameter("@password", user.Password ?? ""),
                 new MySqlParameter("@fname", user.Fname ?? ""),
@@ -318,7 +318,7 @@ namespace MBFHI.Data.Repositories
         public async Task<bool> UpdateUserAsync(MBFHIUsers user)
         {
             user.UpdatedAt = DateTime.Now;
-            var s = $"UPDATE mbfhi.users SET level = '{user.Level}'," +
+            var query = $"UPDATE mbfhi.users SET level = '{user.Level}'," +
                 $"username = @username, " +
                 (!string.IsNullOrEmpty(user.Password) ? "password = @password," : "") +
                 $"fname = @fname, mname = @mname," +
@@ -326,7 +326,7 @@ namespace MBFHI.Data.Repositories
                 $"email = @email, designation = @designation," +
                 $"updated_at = '{user.DBUpdatedAt()}' WHERE id = {user.Id}";
 
-            await UpdateQueryAsync(s,
+            await UpdateQueryAsync(query,
                 new MySqlParameter("@username", user.Username ?? ""),
                 new MySqlParameter("@password", user.Password ?? ""),
                 new MySqlParameter("@fname", user.Fname ?? ""),
@@ -694,9 +694,9 @@ namespace MBFHI.Data.Repositories
 
         public async Task<bool> SaveResponse(ResponseModel response)
         {
-            string s = $"UPDATE mbfhi.responses SET description = @text WHERE id = {response.Id};";
+            string query = $"UPDATE mbfhi.responses SET description = @text WHERE id = {response.Id};";
 
-            await UpdateQueryAsync(s, new MySqlParameter("@text", response.Text ?? ""));
+            await UpdateQueryAsync(query, new MySqlParameter("@text", response.Text ?? ""));
             return true;
         }
 
@@ -850,22 +850,22 @@ namespace MBFHI.Data.Repositories
         /// </summary>
         public async Task SetUploaded(int table, string code)
         {
-            var q = "UPDATE mbfhi.assessment_session SET uploaded = 1 WHERE session_id = @code;";
-            var s = "UPDATE mbfhi.general_form SET uploaded = 1 WHERE session_code = @code;";
-            var x = "UPDATE mbfhi.summary SET uploaded = 1 WHERE session_code = @code;";
+            var sessionQuery = "UPDATE mbfhi.assessment_session SET uploaded = 1 WHERE session_id = @code;";
+            var formsQuery = "UPDATE mbfhi.general_form SET uploaded = 1 WHERE session_code = @code;";
+            var summaryQuery = "UPDATE mbfhi.summary SET uploaded = 1 WHERE session_code = @code;";
 
             switch(table)
             {
                 case 0:
-                    await UpdateQueryAsync(q, new MySqlParameter("@code", code ?? ""));
+                    await UpdateQueryAsync(sessionQuery, new MySqlParameter("@code", code ?? ""));
                     break;
 
                 case 1:
-                    await UpdateQueryAsync(s, new MySqlParameter("@code", code ?? ""));
+                    await UpdateQueryAsync(formsQuery, new MySqlParameter("@code", code ?? ""));
                     break;
 
                 case 2:
-                    await UpdateQueryAsync(x, new MySqlParameter("@code", code ?? ""));
+                    await UpdateQueryAsync(summaryQuery, new MySqlParameter("@code", code ?? ""));
                     break;
             }
         }
@@ -940,14 +940,14 @@ namespace MBFHI.Data.Repositories
 
         public async Task<bool> SaveSummaryQuestion(SummaryQuestionsModel question)
         {
-            string s = $"UPDATE mbfhi.summary_questions SET " +
+            string query = $"UPDATE mbfhi.summary_questions SET " +
                 $"step = @step," +
                 $"`key` = @key," +
                 $"question = @question," +
                 $"hint = @hint " +
                 $"WHERE id = {question.Id};";
 
-            await UpdateQueryAsync(s,
+            await UpdateQueryAsync(query,
                 new MySqlParameter("@step", question.Step ?? ""),
                 new MySqlParameter("@key", question.Key ?? ""),
                 new MySqlParameter("@question", question.Question ?? ""),
@@ -1027,7 +1027,7 @@ namespace MBFHI.Data.Repositories
         public string CheckMode(string url)
         {
             string q = "SELECT * FROM mbfhi.mode WHERE url = @url";
-            string s = "";
+            string networkType = "";
             using (MySqlConnection connection = new MySqlConnection(_connectionString))
             {
                 connection.Open();
@@ -1038,13 +1038,13 @@ namespace MBFHI.Data.Repositories
                     MySqlDataReader reader = command.ExecuteReader();
                     while (reader.Read())
                     {
-                        s = reader["network_type"].ToString();
+                        networkType = reader["network_type"].ToString();
                     }
                 }
                 connection.Close();
             }
 
-            return s;
+            return networkType;
         }
         #endregion
 
