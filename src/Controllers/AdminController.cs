@@ -172,9 +172,9 @@ namespace MBFHI.Controllers
 
         [HttpPost]
         [ValidateAntiForgeryToken]
-        public async Task<IActionResult> Delete(int useriId)
+        public async Task<IActionResult> Delete(int userId)
         {
-            await _MBFHIRepository.DeleteUserAsync(useriId);
+            await _MBFHIRepository.DeleteUserAsync(userId);
             await _hub.Clients.All.SendAsync("refreshUsersList");
             // Success is reported unconditionally once the repository call returns without
             // throwing.

@@ -90,13 +90,13 @@ namespace MBFHI.Controllers
 
         public async Task<IActionResult> Facility(string session)
         {
-            var session_ = await _MBFHIRepository.GetAssessmentByCode(session);
+            var assessment = await _MBFHIRepository.GetAssessmentByCode(session);
             var forms = await _summaryRepository.GetFormsBySession(session);
             var summaries = await _summaryRepository.GetSummariesAsync(session);
 
             var summary = new FacilityAssessmentModel
             {
-                Session = session_,
+                Session = assessment,
                 Forms = forms,
                 Steps = summaries.Count
             };
@@ -304,11 +304,11 @@ namespace MBFHI.Controllers
 
         [HttpPost]
         [ValidateAntiForgeryToken]
-        public async Task<IActionResult> Delete(int useriId)
+        public async Task<IActionResult> Delete(int userId)
         {
-            if (await UserWithinRightsAsync(useriId) == null)
+            if (await UserWithinRightsAsync(userId) == null)
                 return Forbid();
-            await _MBFHIRepository.DeleteUserAsync(useriId);
+            await _MBFHIRepository.DeleteUserAsync(userId);
             await _hub.Clients.All.SendAsync("refreshUsersList");
 
             return Json(new JsonModel

@@ -49,13 +49,13 @@ namespace MBFHI.Controllers
 
             using (StreamReader reader = new StreamReader(Request.Body, Encoding.UTF8))
             {
-                string command = await reader.ReadToEndAsync();
+                string json = await reader.ReadToEndAsync();
 
-                var model = JsonConvert.DeserializeObject<List<GeneralForm>>(command);
+                var model = JsonConvert.DeserializeObject<List<GeneralForm>>(json);
 
-                var isAssessorExist = await _summaryRepository.CheckSession(model.First().SessionCode);
+                var sessionExists = await _summaryRepository.CheckSession(model.First().SessionCode);
 
-                if (isAssessorExist)
+                if (sessionExists)
                 {
                     result = await _summaryRepository.SaveFormsAsync(model);
 
@@ -78,9 +78,9 @@ namespace MBFHI.Controllers
         
         public async Task<ActionResult> Something()
         {
-            var s = await _MBFHIRepository.GetAssessmentByCode("069-202105-001");
+            var session = await _MBFHIRepository.GetAssessmentByCode("069-202105-001");
 
-            return Json(s);
+            return Json(session);
         }
 
         [HttpPost]
@@ -165,7 +165,7 @@ namespace MBFHI.Controllers
         {
             var url = baseUrl + "/Json/SaveForms";
 
-            var forms = await _summaryRepository.TestGetForm(code);
+            var forms = await _summaryRepository.GetAnswersBySession(code);
             if (forms.Count == 0) return true; // nothing to upload
 
             var jsonContent = JsonConvert.SerializeObject(forms);
@@ -384,9 +384,9 @@ namespace MBFHI.Controllers
 
             using (StreamReader reader = new StreamReader(Request.Body, Encoding.UTF8))
             {
-                string command = await reader.ReadToEndAsync();
+                string json = await reader.ReadToEndAsync();
 
-                var model = JsonConvert.DeserializeObject<AssessmentSession>(command);
+                var model = JsonConvert.DeserializeObject<AssessmentSession>(json);
 
                 model.CreatedAt = model.CreatedAt.AddHours(DateTime.Now.Hour).AddMinutes(DateTime.Now.Minute);
                 model.UpdatedAt = model.UpdatedAt.AddHours(DateTime.Now.Hour).AddMinutes(DateTime.Now.Minute);
@@ -418,8 +418,8 @@ namespace MBFHI.Controllers
 
                 var response = await httpClient.PostAsync(url, content);
 
-                string apiResponse1 = await response.Content.ReadAsStringAsync();
-                var output = JsonConvert.DeserializeObject<bool>(apiResponse1);
+                string apiResponse = await response.Content.ReadAsStringAsync();
+                var output = JsonConvert.DeserializeObject<bool>(apiResponse);
 
                 return output.ToString().ToLowerInvariant();
             }

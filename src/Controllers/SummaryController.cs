@@ -295,7 +295,7 @@ namespace MBFHI.Controllers
         /// </summary>
         [HttpPost]
         [ValidateAntiForgeryToken]
-        public async Task<IActionResult> SumbitSummary(SummaryViewModel model)
+        public async Task<IActionResult> SubmitSummary(SummaryViewModel model)
         {
                 await _summaryRepository.SaveSummary(model);
                 

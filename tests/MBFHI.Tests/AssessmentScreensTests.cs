@@ -109,7 +109,7 @@ public class AssessmentScreensTests : IClassFixture<AppFactory>
                 fields[$"GeneralForm[{i}].ResponseTextArr[0]"] = "t1";
             }
         }
-        var saved = await AppFactory.Post(head, "/Summary/SumbitSummary", fields);
+        var saved = await AppFactory.Post(head, "/Summary/SubmitSummary", fields);
 
         Assert.Equal($"/Assessment/Facility?session={code}", saved.Headers.Location?.OriginalString);
         var summary = (await repository.GetSummariesAsync(code)).Single();
@@ -131,7 +131,7 @@ public class AssessmentScreensTests : IClassFixture<AppFactory>
         Assert.Equal(HttpStatusCode.NotFound, (await head.GetAsync($"/Summary/Step?session={code}&summary=Step XI")).StatusCode);
 
         Assert.Contains("name=\"Step\" value=\"final\"", await head.GetStringAsync($"/Summary/SummaryResults?session={code}"));
-        await AppFactory.Post(head, "/Summary/SumbitSummary", new() { ["SessionCode"] = code, ["Step"] = "final", ["Achievements"] = "all done" });
+        await AppFactory.Post(head, "/Summary/SubmitSummary", new() { ["SessionCode"] = code, ["Step"] = "final", ["Achievements"] = "all done" });
         var results = await head.GetStringAsync($"/Summary/SummaryResults?session={code}");
         Assert.Contains("all done", results);
         Assert.Contains(facility, results);
@@ -161,13 +161,13 @@ public class AssessmentScreensTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task SumbitSummary_WithAnAnswerTooLongToStore_SavesNothing()
+    public async Task SubmitSummary_WithAnAnswerTooLongToStore_SavesNothing()
     {
         var head = await _app.SignedIn(2, "head assessor");
         var (code, _) = await NewSession(_app);
         var form = (await _app.Get<ISummaryRepository>().GetSummaryByStep(1, code)).FormsSummaries.First();
 
-        var failed = await AppFactory.Post(head, "/Summary/SumbitSummary", new()
+        var failed = await AppFactory.Post(head, "/Summary/SubmitSummary", new()
         {
             ["SessionCode"] = code, ["Step"] = "1", ["Achievements"] = "a",
             ["GeneralForm[0].Id"] = form.Id.ToString(), ["GeneralForm[0].Response"] = "yes", ["GeneralForm[0].ResponseText"] = new string('x', 70000)

@@ -65,7 +65,7 @@ public class SyncTests : IClassFixture<OnlineCopy>
     {
         var (code, _) = await AssessmentScreensTests.NewSession(_app);
         var head = await _app.SignedIn(2, "head assessor");
-        await AppFactory.Post(head, "/Summary/SumbitSummary", new()
+        await AppFactory.Post(head, "/Summary/SubmitSummary", new()
         {
             ["SessionCode"] = code, ["Step"] = "1", ["SummaryAnswer"] = "true",
             ["Achievements"] = "achieved", ["ImprovementsRequired"] = "required", ["ImprovementsRecommended"] = "recommended"

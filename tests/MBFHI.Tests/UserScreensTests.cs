@@ -62,7 +62,7 @@ public class UserScreensTests : IClassFixture<AppFactory>
         Assert.True((await _app.Get<IUserService>().ValidateUserCredentialsAsync(username, "newpw1")).successful);
 
         Assert.Contains($"value=\"{user.Id}\"", await admin.GetStringAsync($"/Admin/Delete/{user.Id}?name=x"));
-        await PostJson(admin, "/Admin/Delete", new() { ["useriId"] = user.Id.ToString() });
+        await PostJson(admin, "/Admin/Delete", new() { ["userId"] = user.Id.ToString() });
         await AppFactory.Heard(heard, "refreshUsersList");
         Assert.Null(await repository.GetUserAsync(username));
     }
@@ -106,7 +106,7 @@ public class UserScreensTests : IClassFixture<AppFactory>
         var id = (await _app.Get<IMBFHIRepository>().GetUserAsync(assessor)).Id.ToString();
         await PostJson(head, "/Assessment/ChangePassword", new() { ["Id"] = id, ["Password"] = "newpw1", ["ConfirmPassword"] = "newpw1" });
         Assert.True((await _app.Get<IUserService>().ValidateUserCredentialsAsync(assessor, "newpw1")).successful);
-        await PostJson(head, "/Assessment/Delete", new() { ["useriId"] = id });
+        await PostJson(head, "/Assessment/Delete", new() { ["userId"] = id });
         Assert.Null(await _app.Get<IMBFHIRepository>().GetUserAsync(assessor));
     }
 }

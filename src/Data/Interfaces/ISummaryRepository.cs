@@ -13,7 +13,7 @@ namespace MBFHI.Data.Interfaces
         Task<SummaryModel> GetSummaryByStep(string step, string sessionCode);
         Task<List<FinalSummaryViewModel>> GetFinalSummary(string session);
         Task<List<GeneralForm>> GetFormsBySession(string sessionCode);
-        Task<List<GeneralForm>> TestGetForm(string sessionCode);
+        Task<List<GeneralForm>> GetAnswersBySession(string sessionCode);
         Task<bool> CheckSession(string session);
         Task<bool> SaveFormsAsync(List<GeneralForm> forms);
         Task<bool> UpdateFormAsync(GeneralForm form);

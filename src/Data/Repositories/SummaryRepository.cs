@@ -334,7 +334,7 @@ namespace MBFHI.Data.Repositories
         /// Returns every answer row of the session with the assessor's full name. Rows with no
         /// matching user get an assessor built from NULL.
         /// </summary>
-        public async Task<List<GeneralForm>> TestGetForm(string sessionCode)
+        public async Task<List<GeneralForm>> GetAnswersBySession(string sessionCode)
         {
             var query = $@"SELECT gf.id, gf.form_id, gf.assessor_id, gf.ward_no, gf.question_no, gf.sub_question_no, " +
             $"gf.response, gf.response_keypoint, gf.response_text, gf.key, gf.respondent_no, " +
