@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using MBFHI.Models;
 using MBFHI.Services;
@@ -60,6 +62,10 @@ public class AppFactory : WebApplicationFactory<Program>
         fields["__RequestVerificationToken"] = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
         return await client.PostAsync(url, new FormUrlEncodedContent(fields));
     }
+
+    /// <summary>Posts a form as <see cref="Post"/> does and reads the JSON reply.</summary>
+    public static async Task<JsonElement> PostJson(HttpClient client, string url, Dictionary<string, string> fields) =>
+        await (await Post(client, url, fields)).Content.ReadFromJsonAsync<JsonElement>();
 
     /// <summary>A SignalR client on ChatHub that records the message it gets (sent with `arity` arguments).</summary>
     public async Task<List<string>> Listen(string method, int arity = 0)

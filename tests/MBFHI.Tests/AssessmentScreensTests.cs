@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.Json;
 using MBFHI.Data.Interfaces;
 
 namespace MBFHI.Tests;
@@ -143,12 +142,12 @@ public class AssessmentScreensTests : IClassFixture<AppFactory>
         var head = await _app.SignedIn(2, "head assessor");
         var (code, _) = await NewSession(_app);
 
-        var valid = await (await AppFactory.Post(head, "/Summary/SaveSummary", new() { ["SessionCode"] = code, ["Step"] = "2", ["Achievements"] = "kept" })).Content.ReadFromJsonAsync<JsonElement>();
+        var valid = await AppFactory.PostJson(head, "/Summary/SaveSummary", new() { ["SessionCode"] = code, ["Step"] = "2", ["Achievements"] = "kept" });
         Assert.True(valid.GetProperty("isValid").GetBoolean());
         Assert.Contains("Step II", valid.GetProperty("html").GetString());
         Assert.Equal("kept", (await _app.Get<ISummaryRepository>().GetSummariesAsync(code)).Single().Achievements);
 
-        var invalid = await (await AppFactory.Post(head, "/Summary/SaveSummary", new() { ["SessionCode"] = code, ["Step"] = "5", ["SummaryAns"] = "maybe" })).Content.ReadFromJsonAsync<JsonElement>();
+        var invalid = await AppFactory.PostJson(head, "/Summary/SaveSummary", new() { ["SessionCode"] = code, ["Step"] = "5", ["SummaryAns"] = "maybe" });
         Assert.False(invalid.GetProperty("isValid").GetBoolean());
         Assert.Equal("Enter Required fields", invalid.GetProperty("toast").GetString());
         Assert.Contains("<h1>Step V</h1>", invalid.GetProperty("html").GetString());
@@ -186,7 +185,7 @@ public class AssessmentScreensTests : IClassFixture<AppFactory>
         var heard = await _app.Listen("refreshAssessmentList");
 
         Assert.Contains($"value=\"{code}\"", await head.GetStringAsync($"/Assessment/Remove?code={code}&facility={facility}"));
-        var removed = await (await AppFactory.Post(head, "/Assessment/Remove", new() { ["session"] = code })).Content.ReadFromJsonAsync<JsonElement>();
+        var removed = await AppFactory.PostJson(head, "/Assessment/Remove", new() { ["session"] = code });
 
         Assert.True(removed.GetProperty("isValid").GetBoolean());
         await AppFactory.Heard(heard, "refreshAssessmentList");

@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
 using MBFHI.Data.Interfaces;
 
 namespace MBFHI.Tests;
@@ -23,14 +21,12 @@ public class ResponsesTests : IClassFixture<AppFactory>
 
         var response = (await _app.Get<IMBFHIRepository>().GetResponsesAsync()).Single(x => x.Text == text);
         Assert.Contains($"value=\"{text}\"", await admin.GetStringAsync($"/Admin/ResponseModal/{response.Id}"));
-        var edited = await (await AppFactory.Post(admin, "/Admin/ResponseModal", new() { ["Id"] = response.Id.ToString(), ["Text"] = text + " edited" }))
-            .Content.ReadFromJsonAsync<JsonElement>();
+        var edited = await AppFactory.PostJson(admin, "/Admin/ResponseModal", new() { ["Id"] = response.Id.ToString(), ["Text"] = text + " edited" });
         Assert.True(edited.GetProperty("isValid").GetBoolean());
         Assert.Contains("<table>", edited.GetProperty("html").GetString());
         Assert.Equal(text + " edited", (await _app.Get<IMBFHIRepository>().GetResponseAsync(response.Id)).Text);
 
-        var empty = await (await AppFactory.Post(admin, "/Admin/ResponseModal", new() { ["Id"] = response.Id.ToString(), ["Text"] = "" }))
-            .Content.ReadFromJsonAsync<JsonElement>();
+        var empty = await AppFactory.PostJson(admin, "/Admin/ResponseModal", new() { ["Id"] = response.Id.ToString(), ["Text"] = "" });
         Assert.False(empty.GetProperty("isValid").GetBoolean());
         Assert.Contains("The Text field is required.", empty.GetProperty("html").GetString());
 

@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
 using MBFHI.Data.Interfaces;
 using MBFHI.Services;
 
@@ -10,12 +8,6 @@ public class UserScreensTests : IClassFixture<AppFactory>
     private readonly AppFactory _app;
 
     public UserScreensTests(AppFactory app) => _app = app;
-
-    private static async Task<JsonElement> PostJson(HttpClient client, string url, Dictionary<string, string> fields)
-    {
-        var response = await AppFactory.Post(client, url, fields);
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
 
     private static Dictionary<string, string> Account(string username, string first, string designation) => new()
     {
@@ -32,7 +24,7 @@ public class UserScreensTests : IClassFixture<AppFactory>
         var first = AppFactory.Unique("Ann");
         var username = AppFactory.Unique("ann");
 
-        var registered = await PostJson(admin, "/Admin/Register", Account(username, first, "assessor"));
+        var registered = await AppFactory.PostJson(admin, "/Admin/Register", Account(username, first, "assessor"));
         Assert.True(registered.GetProperty("isValid").GetBoolean());
         await AppFactory.Heard(heard, "refreshUsersList");
         var user = await repository.GetUserAsync(username);
@@ -42,7 +34,7 @@ public class UserScreensTests : IClassFixture<AppFactory>
 
         var taken = Account((await _app.NewUser(2)).Username, first, "assessor");
         taken["Id"] = user.Id.ToString();
-        var refused = await PostJson(admin, "/Admin/UpdateUser", taken);
+        var refused = await AppFactory.PostJson(admin, "/Admin/UpdateUser", taken);
         Assert.False(refused.GetProperty("isValid").GetBoolean());
         Assert.Contains("Username already exist", refused.GetProperty("html").GetString());
         Assert.Equal(username, (await repository.GetUserAsync(user.Id)).Username);
@@ -51,18 +43,18 @@ public class UserScreensTests : IClassFixture<AppFactory>
         edit["Id"] = user.Id.ToString();
         edit["Lname"] = "Edited";
         edit["Password"] = edit["ConfirmPassword"] = "";
-        var edited = await PostJson(admin, "/Admin/UpdateUser", edit);
+        var edited = await AppFactory.PostJson(admin, "/Admin/UpdateUser", edit);
         Assert.StartsWith("success", edited.GetProperty("toast").GetString());
         await AppFactory.Heard(heard, "refreshUsersList");
         Assert.Equal("Edited", (await repository.GetUserAsync(user.Id)).Lname);
         Assert.True((await _app.Get<IUserService>().ValidateUserCredentialsAsync(username, "pw12345")).successful);
 
-        await PostJson(admin, "/Admin/ChangePassword", new() { ["Id"] = user.Id.ToString(), ["Password"] = "newpw1", ["ConfirmPassword"] = "newpw1" });
+        await AppFactory.PostJson(admin, "/Admin/ChangePassword", new() { ["Id"] = user.Id.ToString(), ["Password"] = "newpw1", ["ConfirmPassword"] = "newpw1" });
         await AppFactory.Heard(heard, "refreshUsersList");
         Assert.True((await _app.Get<IUserService>().ValidateUserCredentialsAsync(username, "newpw1")).successful);
 
         Assert.Contains($"value=\"{user.Id}\"", await admin.GetStringAsync($"/Admin/Delete/{user.Id}?name=x"));
-        await PostJson(admin, "/Admin/Delete", new() { ["userId"] = user.Id.ToString() });
+        await AppFactory.PostJson(admin, "/Admin/Delete", new() { ["userId"] = user.Id.ToString() });
         await AppFactory.Heard(heard, "refreshUsersList");
         Assert.Null(await repository.GetUserAsync(username));
     }
@@ -72,7 +64,7 @@ public class UserScreensTests : IClassFixture<AppFactory>
     {
         var admin = await _app.SignedIn(1, "admin");
 
-        var register = await PostJson(admin, "/Admin/Register", Account("", "", ""));
+        var register = await AppFactory.PostJson(admin, "/Admin/Register", Account("", "", ""));
         Assert.False(register.GetProperty("isValid").GetBoolean());
         var html = register.GetProperty("html").GetString();
         Assert.Contains("The Username field is required.", html);
@@ -80,11 +72,11 @@ public class UserScreensTests : IClassFixture<AppFactory>
 
         var mismatch = Account(AppFactory.Unique("u"), "X", "assessor");
         mismatch["ConfirmPassword"] = "other";
-        Assert.Contains("Passwords do not match", (await PostJson(admin, "/Admin/Register", mismatch)).GetProperty("html").GetString());
+        Assert.Contains("Passwords do not match", (await AppFactory.PostJson(admin, "/Admin/Register", mismatch)).GetProperty("html").GetString());
 
-        var update = await PostJson(admin, "/Admin/UpdateUser", new() { ["Id"] = "1", ["Username"] = "" });
+        var update = await AppFactory.PostJson(admin, "/Admin/UpdateUser", new() { ["Id"] = "1", ["Username"] = "" });
         Assert.Contains("The Username field is required.", update.GetProperty("html").GetString());
-        Assert.False((await PostJson(admin, "/Admin/ChangePassword", new() { ["Id"] = "1", ["Password"] = "" })).GetProperty("isValid").GetBoolean());
+        Assert.False((await AppFactory.PostJson(admin, "/Admin/ChangePassword", new() { ["Id"] = "1", ["Password"] = "" })).GetProperty("isValid").GetBoolean());
     }
 
     [Fact]
@@ -95,8 +87,8 @@ public class UserScreensTests : IClassFixture<AppFactory>
         var assessor = AppFactory.Unique("bea");
         var other = AppFactory.Unique("bob");
 
-        await PostJson(head, "/Assessment/Register", Account(assessor, first, "assessor"));
-        await PostJson(head, "/Assessment/Register", Account(other, first, "head assessor"));
+        await AppFactory.PostJson(head, "/Assessment/Register", Account(assessor, first, "assessor"));
+        await AppFactory.PostJson(head, "/Assessment/Register", Account(other, first, "head assessor"));
 
         var list = await head.GetStringAsync($"/Assessment/ViewUsersPartial?name={first}");
         Assert.Contains(assessor, list);
@@ -104,9 +96,9 @@ public class UserScreensTests : IClassFixture<AppFactory>
         Assert.Equal(2, (await _app.Get<IMBFHIRepository>().GetUserAsync(other)).Level);
 
         var id = (await _app.Get<IMBFHIRepository>().GetUserAsync(assessor)).Id.ToString();
-        await PostJson(head, "/Assessment/ChangePassword", new() { ["Id"] = id, ["Password"] = "newpw1", ["ConfirmPassword"] = "newpw1" });
+        await AppFactory.PostJson(head, "/Assessment/ChangePassword", new() { ["Id"] = id, ["Password"] = "newpw1", ["ConfirmPassword"] = "newpw1" });
         Assert.True((await _app.Get<IUserService>().ValidateUserCredentialsAsync(assessor, "newpw1")).successful);
-        await PostJson(head, "/Assessment/Delete", new() { ["userId"] = id });
+        await AppFactory.PostJson(head, "/Assessment/Delete", new() { ["userId"] = id });
         Assert.Null(await _app.Get<IMBFHIRepository>().GetUserAsync(assessor));
     }
 }
